@@ -113,7 +113,7 @@ public static class DiscordAuth
             using var response = await License.SendResilientAsync(
                 () => new HttpRequestMessage(HttpMethod.Get,
                         License.ServerUrl + "/v1/auth/config"),
-                forSignature: true, ct).ConfigureAwait(false);
+                retryOnGatewayError: true, ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(
                 await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
@@ -221,7 +221,7 @@ public static class DiscordAuth
                         HttpMethod.Post, License.ServerUrl + "/v1/auth/discord")
                     { Content = JsonContent.Create(payload,
                         DiscordAuthJsonContext.Default.LoginRequest) },
-                    forSignature: false, ct).ConfigureAwait(false);
+                    retryOnGatewayError: false, ct).ConfigureAwait(false);
 
                 var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
                 Log.Write($"DiscordAuth.Login: Serverantwort {(int)response.StatusCode} ({body.Length} Zeichen)");

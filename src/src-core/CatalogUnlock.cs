@@ -56,7 +56,7 @@ namespace Dalvidex.Core
             try
             {
                 var reqPayload = new SessionRequest(
-                    License.MachineId, token, "1.3.3", InstallBackup: false);
+                    License.MachineId, token, "1.3.3", IncludeCatalog: false);
 
                 using var response = await License.SendResilientAsync(
                     () => new HttpRequestMessage(
@@ -65,7 +65,7 @@ namespace Dalvidex.Core
                         Content = System.Net.Http.Json.JsonContent.Create(
                             reqPayload, LicenseJsonContext.Default.SessionRequest),
                     },
-                    publicApi: true,
+                    retryOnGatewayError: true,
                     ct).ConfigureAwait(false);
                     var body = await response.Content.ReadAsStringAsync(ct)
                         .ConfigureAwait(false);

@@ -1025,8 +1025,8 @@ public static class License
         var skew = GrantClockSkew(json);
         if (!skew.HasValue) return true;
         var secs = (long)skew.Value.TotalSeconds;
-        if (secs > GrantForwardToleranceSeconds) return true;
-        return -secs > GrantBackdateToleranceSeconds;
+        if (-secs > GrantForwardToleranceSeconds) return true;
+        return secs > GrantBackdateToleranceSeconds;
     }
 
     /// <summary>Verify a signed session answer, apply its tier and unlock on success.</summary>

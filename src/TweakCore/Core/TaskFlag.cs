@@ -136,7 +136,7 @@ namespace Dalvidex.Core
             if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(NameForbidden) >= 0)
                 return false;
             return Shell.Run("schtasks.exe",
-                "/Change /TN \"" + name + "\" " + (disable ? "/Disable" : "/Enable"), 8000, null, null).Item1 == 0;
+                "/Change /TN \"" + name + "\" " + (disable ? "/Disable" : "/Enable"), 8000).Item1 == 0;
         }
 
         /// <summary>

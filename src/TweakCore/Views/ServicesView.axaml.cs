@@ -104,7 +104,7 @@ public partial class ServicesView : UserControl
 
     private void PresetMax_Click(object? s, RoutedEventArgs e)
         => _vm?.AskConfirm(Loc.T("confirmExtreme"), Loc.T("confirmExtremeLong"),
-               () => ApplyExtreme(), destructive: true);
+               () => ApplyExtreme(), danger: true);
 
     private System.Threading.Tasks.Task ApplyExtreme() => SafeAsync(vm => vm.ApplyServicePresetAsync(3));
 

@@ -1185,6 +1185,7 @@ public sealed class AppViewModel : ObservableObject
         if (_versionUnknown == unknown) return;
         _versionUnknown = unknown;
         Raise(nameof(CanLogin));
+        Raise(nameof(NeedsVersionRetry));
         Raise(nameof(LoginButtonText));
     }
 

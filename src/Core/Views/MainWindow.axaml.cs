@@ -15,6 +15,54 @@ namespace Dalvidex.Views;
 
 public partial class MainWindow : Window
 {
+    private AppViewModel? _vm;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        NavList.ItemTemplate = CreateNavItemTemplate();
+        DataContextChanged += (_, _) => Attach();
+        Opened += async (_, _) =>
+        {
+            try { if (_vm != null) await _vm.StartupAsync(); }
+            catch (System.Exception ex) { Dalvidex.Core.Log.Write("Start: " + ex); }
+        };
+    }
+
+    // Die erste Seite wählt das View-Modell schon im Konstruktor – sie wird hier nachgeholt.
+    private void Attach()
+    {
+        if (_vm != null) _vm.NavigationRequested -= ShowPage;
+        _vm = DataContext as AppViewModel;
+        if (_vm == null) return;
+        _vm.NavigationRequested += ShowPage;
+        if (_vm.SelectedNav is { } selected) ShowPage(selected);
+    }
+
+    private void ShowPage(NavItem item)
+    {
+        if (_vm is not { } vm) return;
+        Control page = item.Kind switch
+        {
+            "group" => new TweakGroupView(vm, item.Arg ?? Dalvidex.Core.TweakGroups.Allgemein),
+            "bios" => new BiosView(),
+            "services" => new ServicesView(),
+            "debloat" => new DebloatView(),
+            "restore" => new RestoreView(),
+            "info" => new InfoView(),
+            _ => new DashboardView(),
+        };
+        page.DataContext = vm;
+        var (title, subtitle) = item.Kind == "group" ? PageText.ForGroup(item.Arg ?? "") : (item.Title, "");
+        vm.SetPage(title, subtitle, page);
+    }
+
+    private void NavItem_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is NavItem item && _vm != null)
+            _vm.SelectNav(item);
+    }
+
     private IDataTemplate CreateNavItemTemplate()
     {
         return new FuncDataTemplate<object>((_, _) => CreateNavItem());

@@ -10,6 +10,7 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
+        CategoriesHost.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildProgressRow());
     }
 
     private void ChartCpu_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)

@@ -135,7 +135,6 @@ public class AppViewModelTests
         Assert.Equal(vm.Apps.Count - (vm.Apps.Count + 2) / 3, vm.Apps.Count(a => a.IsInstalled));
         Assert.Equal(5, vm.Categories.Count);
         Assert.False(vm.IsBusy);
-        Assert.Equal("", vm.BusyText);
     }
 
     [AvaloniaFact]

@@ -46,7 +46,7 @@ public static partial class TweakCatalog
                 const string key = @"HKCU\Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}";
                 if (!(on ? Reg.WriteString(key + @"\InprocServer32", "", "") : Reg.DeleteKey(key)))
                     throw new InvalidOperationException("Registry-Schreibfehler: Kontextmenü");
-            }, restart: true),
+            }),
         Flag("gen.showext", "Dateiendungen anzeigen", "Der Explorer blendet bekannte Dateiendungen nicht mehr aus.", A, "System", "eye",
             Adv, "HideFileExt", 0, 1),
         Flag("gen.aeroshake", "Aero Shake aus", "Schütteln einer Titelleiste minimiert keine anderen Fenster mehr.", A, "System", "settings",
@@ -79,9 +79,9 @@ public static partial class TweakCatalog
                 (Adv, "ListviewShadow", 0, 1), (Adv, "ListviewAlphaSelect", 0, 1),
             }),
         Flag("gen.fastboot", "Schnellstart aus", "Hybrider Start aus, damit der Kernel bei jedem Start vollständig lädt.", A, "System", "power",
-            @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HiberbootEnabled", 0, 1, restart: true),
+            @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HiberbootEnabled", 0, 1),
         Flag("gen.prefetch", "Prefetch aus", "EnablePrefetcher = 0, keine zusätzlichen Schreibvorgänge auf SSDs.", A, "Leistung", "hdd",
-            MemMgmt + @"\PrefetchParameters", "EnablePrefetcher", 0, 3, "Auf einer klassischen Festplatte werden Ladezeiten länger.", restart: true),
+            MemMgmt + @"\PrefetchParameters", "EnablePrefetcher", 0, 3, "Auf einer klassischen Festplatte werden Ladezeiten länger."),
         Multi("gen.copilot", "Windows Copilot aus", "Copilot aus Taskleiste und Shell entfernt, kein Hintergrundprozess.", A, "System", "sparkle", new[]
             {
                 (@"HKCU\Software\Policies\Microsoft\Windows\WindowsCopilot", "TurnOffWindowsCopilot", 1, 0),
@@ -116,7 +116,7 @@ public static partial class TweakCatalog
         Strings("gen.menudelay", "Menüs ohne Verzögerung", "MenuShowDelay = 0, Kontextmenüs öffnen sofort.", A, "System", "settings",
             new[] { (@"HKCU\Control Panel\Desktop", "MenuShowDelay", "0", "400") }),
         Flag("gen.usbselect", "Selektives USB-Energiesparen aus", "Selektives Energiesparen aus, damit Maus und Headset wach bleiben.", A, "Leistung", "power",
-            @"HKLM\SYSTEM\CurrentControlSet\Services\USB", "DisableSelectiveSuspend", 1, null, restart: true),
+            @"HKLM\SYSTEM\CurrentControlSet\Services\USB", "DisableSelectiveSuspend", 1, null),
         Strings("gen.fastshutdown", "Schnelleres Herunterfahren", "Kürzere Wartezeiten für Apps und Dienste beim Herunterfahren.", A, "System", "power", new[]
             {
                 (@"HKCU\Control Panel\Desktop", "WaitToKillAppTimeout", "2000", "20000"),
@@ -179,7 +179,7 @@ public static partial class TweakCatalog
             "GPU- und Chipsatztreiber kommen dann nur noch von NVIDIA, AMD oder dem Boardhersteller."),
         Flag("gen.kbdqueue", "Kleine Tastaturwarteschlange", "KeyboardDataQueueSize = 20, Tasten erreichen Windows früher.", A, "Leistung", "settings",
             @"HKLM\SYSTEM\CurrentControlSet\Services\kbdclass\Parameters", "KeyboardDataQueueSize", 20, 100,
-            "Zu kleine Werte können an schwachen USB-Hubs Tasten verschlucken.", restart: true),
+            "Zu kleine Werte können an schwachen USB-Hubs Tasten verschlucken."),
         Adapter("gen.nvpstate", "NVIDIA-P-State-Sperre", "DisableDynamicPstate auf NVIDIA-Karten: die GPU bleibt im Leistungs-P-State.", A, "Grafik", "chip",
             "NVIDIA", new[] { ("DisableDynamicPstate", 1, 0) },
             "Höherer Stromverbrauch. Nur NVIDIA. Ohne NVIDIA-Karte ohne Wirkung."),
@@ -188,9 +188,9 @@ public static partial class TweakCatalog
         Cmd("adv.hpet", "HPET nicht erzwingen", "HPET wird in der Startkonfiguration nicht erzwungen, oft geringere Timer-Latenz.", E, "Leistung", "cpu",
             () => OutputHas("bcdedit.exe", "/enum {current}", "useplatformclock") is bool forced ? !forced : null,
             on => Run("bcdedit.exe", on ? "/deletevalue useplatformclock" : "/set useplatformclock true"),
-            "Funktioniert nicht auf jedem Board. Sofort wieder ausschalten, wenn der Timer ruckelt.", restart: true),
+            "Funktioniert nicht auf jedem Board. Sofort wieder ausschalten, wenn der Timer ruckelt."),
         MmAgent("adv.memcompression", "Speicherkomprimierung aus", "Speicherkomprimierung aus: mehr RAM-Verbrauch, weniger CPU-Spitzen.", E, "ram",
-            "MemoryCompression", "Lohnt sich erst ab 16 GB RAM.", restart: true),
+            "MemoryCompression", "Lohnt sich erst ab 16 GB RAM."),
         Act("adv.killbg", "Hintergrund-Apps beenden", "Beendet einmalig OneDrive, Smartphone-Link, Cortana und Widgets.", E, "close",
             () => Kill("OneDrive", "PhoneExperienceHost", "Cortana", "Widgets", "WidgetService")),
         Multi("adv.vbs", "VBS und Speicherintegrität aus",
@@ -202,12 +202,12 @@ public static partial class TweakCatalog
             restart: true, danger: true),
         Flag("adv.mpo", "Multiplane Overlay (MPO) aus", "MPO im DWM aus, behebt Ruckeln und Flackern im Fenstermodus.", E, "Grafik", "display",
             @"HKLM\SOFTWARE\Microsoft\Windows\Dwm", "OverlayTestMode", 5, null,
-            "Nicht jedes System verträgt das. Ausschalten, wenn die Bildqualität leidet.", restart: true),
+            "Nicht jedes System verträgt das. Ausschalten, wenn die Bildqualität leidet."),
         Multi("adv.mitigations", "CPU-Schutzmaßnahmen aus (Spectre/Meltdown)",
             "Software-Schutzmaßnahmen aus, je nach CPU etwa 5–15 % mehr Leistung. Weniger Schutz.", E, "Sicherheit", "lock", new[]
             {
                 (MemMgmt, "FeatureSettingsOverride", 3, 0), (MemMgmt, "FeatureSettingsOverrideMask", 3, 3),
-            }, "Öffnet bekannte Seitenkanal-Lücken. Nur auf einem reinen Gaming-PC ohne sensible Daten.", restart: true, danger: true),
+            }, "Öffnet bekannte Seitenkanal-Lücken. Nur auf einem reinen Gaming-PC ohne sensible Daten.", danger: true),
         Combo("adv.mmcss", "Spiele-Scheduler (MMCSS)", "MMCSS-Profil „Games“: hohe GPU- und E/A-Priorität für Spiele.", E, "Leistung", "cpu", new[]
             {
                 Multi("", "", "", E, "", "", new[] { (SysProfile + @"\Tasks\Games", "GPU Priority", 8, 8), (SysProfile + @"\Tasks\Games", "Priority", 6, 2) }),
@@ -243,7 +243,7 @@ public static partial class TweakCatalog
             }),
         Cmd("adv.cfg", "Volle Abschwächung CFG", "Set-ProcessMitigation -System: CFG aus.", E, "Sicherheit", "lock",
             CfgState.Off, on => Ps("Set-ProcessMitigation -System " + (on ? "-Disable" : "-Enable") + " CFG"),
-            "Control Flow Guard aus. Nur auf einem reinen Gaming-PC.", restart: true, danger: true),
+            "Control Flow Guard aus. Nur auf einem reinen Gaming-PC.", danger: true),
         Cmd("adv.storidle", "Speicher-Leerlauf aus", "HIPM/DIPM auf AHCI- und NVMe-Controllern aus.", E, "Leistung", "hdd",
             () => StorageIdle.Detect(), StorageIdle.Apply, "Etwas höherer SSD-Stromverbrauch. Nach dem Ausschalten neu starten.", restart: true,
             unavailable: () => Platform.Win && !StorageIdle.AnyTarget()),
@@ -265,7 +265,7 @@ public static partial class TweakCatalog
             unavailable: () => Platform.Win && MsiKeys().Count == 0),
         Flag("adv.sehop", "Kernel-ECV (SEHOP) aus", "DisableExceptionChainValidation: Schutz vor überschriebenen Ausnahmeketten aus.", E, "Sicherheit", "lock",
             @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\kernel", "DisableExceptionChainValidation", 1, 0,
-            "SEHOP ist ein Exploit-Schutz. Nur auf einem reinen Gaming-PC.", restart: true, danger: true),
+            "SEHOP ist ein Exploit-Schutz. Nur auf einem reinen Gaming-PC.", danger: true),
         Svc("adv.vbus", "Virtueller Bus", "Der Hyper-V-vmbus startet nicht. Weniger Overhead des virtuellen Busses auf echter Hardware.", E, "chip",
             "vmbus", ServiceStart.Boot, "WSL 2, Sandbox und Hyper-V-VMs starten danach nicht mehr."),
         Flag("adv.hvci", "HVCI entlasten", "HypervisorEnforcedCodeIntegrity Enabled = 0 (Speicherintegrität).", E, "Sicherheit", "lock",
@@ -536,7 +536,7 @@ public static partial class TweakCatalog
             OneDriveClsid, "System.IsPinnedToNameSpaceTree", 0, 1,
             "Nur die Explorer-Leiste. Die Synchronisation bleibt beim OneDrive-Sync-Schalter."),
         Flag("priv.diaglog", "DiagTrack-Listener aus", "Stoppt die ETW-Sitzung Diagtrack-Listener (AutoLogger).", D, "Datenschutz", "eye",
-            @"HKLM\SYSTEM\CurrentControlSet\Control\WMI\Autologger\Diagtrack-Listener", "Start", 0, 1, restart: true),
+            @"HKLM\SYSTEM\CurrentControlSet\Control\WMI\Autologger\Diagtrack-Listener", "Start", 0, 1),
         Strings("priv.sensorlock", "Sensor-Sperre", "Webcam, Mikrofon und Ortung im ConsentStore auf „Deny“.", D, "Datenschutz", "lock", new[]
             {
                 (Consent + "webcam", "Value", "Deny", "Allow"), (Consent + "microphone", "Value", "Deny", "Allow"),

@@ -181,7 +181,7 @@ public static partial class TweakCatalog
             .ToList();
 
     private static Tweak Adapter(string id, string t, string d, string g, string tag, string icon, string vendor,
-        (string Name, int On, int Off)[] values, string? w = null, bool restart = true)
+        (string Name, int On, int Off)[] values, string? w = null, bool restart = false)
         => Cmd(id, t, d, g, tag, icon,
             () =>
             {

@@ -36,6 +36,8 @@ public class CatalogTests
             Assert.NotEqual("tag_" + t.Tag, Loc.T("tag_" + t.Tag));
         }
         Assert.True(TweakCatalog.All.Single(t => t.Id == "game.config").HasPicker);
+        Assert.Equal(new[] { "adv.gpumsi", "adv.hvci", "adv.storidle", "adv.vbs", "adv.vbus", "game.hags", "gen.installsvc", "gen.svchost", "net.ipv6" },
+            TweakCatalog.All.Where(t => t.NeedsRestart).Select(t => t.Id).OrderBy(x => x, StringComparer.Ordinal));
         Assert.All(new[] { "adv.killbg", "net.flush", "gen.tempclean" },
             id => Assert.True(TweakCatalog.All.Single(t => t.Id == id).IsAction));
         Assert.All(new[] { "adv.vbs", "adv.sehop", "adv.cfg", "game.defexclude" },

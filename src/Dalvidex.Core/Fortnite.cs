@@ -99,7 +99,7 @@ public static class FortniteConfig
         if (!File.Exists(path) && !on) return;
         var (text, enc) = File.Exists(path) ? ReadIni(path) : ("", (Encoding)Encoding.Unicode);
         var lines = text.Replace("\r\n", "\n").Split('\n').ToList();
-        lines.RemoveAll(l => l.StartsWith("; TweakCore", StringComparison.Ordinal) || l.StartsWith("; Dalvidex", StringComparison.Ordinal));
+        lines.RemoveAll(l => l.StartsWith(FortniteGus.Marker, StringComparison.Ordinal) || l.StartsWith(FortniteGus.LegacyMarker, StringComparison.Ordinal));
         var selected = FortniteGus.LoadSelection();
         foreach (var s in FortniteGus.Catalog().Where(s => selected.Contains(s.Key)))
         {

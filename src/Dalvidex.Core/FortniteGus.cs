@@ -13,8 +13,8 @@ namespace Dalvidex.Core;
 /// </summary>
 public static class FortniteGus
 {
-    private const string Marker = "; TweakCore";
-    private const string LegacyMarker = "; Dalvidex";
+    internal const string Marker = "; TweakCore";
+    internal const string LegacyMarker = "; Dalvidex";
 
     private const string MasterUri = "avares://TweakCore/Assets/fortnite/GameUserSettings.ini";
 

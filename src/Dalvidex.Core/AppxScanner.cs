@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Dalvidex.Core;
 
-/// <summary>Installierte Store-Pakete, einmal per Get-AppxPackage gelesen und bis <see cref="Invalidate"/> gemerkt.</summary>
+/// <summary>Installierte Store-Pakete, per Get-AppxPackage gelesen und bis zum nächsten <see cref="Invalidate"/> gemerkt.</summary>
 public static class AppxScanner
 {
     private static readonly object Gate = new();
@@ -12,21 +12,22 @@ public static class AppxScanner
 
     public static HashSet<string> InstalledPackageNames()
     {
-        lock (Gate)
+        lock (Gate) return _names ??= Query();
+    }
+
+    private static HashSet<string> Query()
+    {
+        var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (!Platform.Win) return set;
+        var (code, output) = Shell.PowerShell("Get-AppxPackage | Select-Object -ExpandProperty Name", 60000);
+        if (code != 0)
         {
-            if (_names != null) return _names;
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (!Platform.Win) return set;
-            var (code, output) = Shell.PowerShell("Get-AppxPackage | Select-Object -ExpandProperty Name", 60000);
-            if (code != 0)
-            {
-                Log.Write("AppxScanner: Abfrage fehlgeschlagen (" + code + ")");
-                return set;
-            }
-            foreach (var line in output.Split('\n'))
-                if (line.Trim().Length > 0) set.Add(line.Trim());
-            return _names = set;
+            Log.Write("AppxScanner: Abfrage fehlgeschlagen (" + code + ")");
+            return set;
         }
+        foreach (var line in output.Split('\n'))
+            if (line.Trim().Length > 0) set.Add(line.Trim());
+        return set;
     }
 
     /// <summary>Wie das Entfernen („Name*“): ein Paket zählt, wenn ein Name mit ihm beginnt.</summary>
@@ -34,8 +35,11 @@ public static class AppxScanner
         => !string.IsNullOrWhiteSpace(package)
            && installed.Any(n => n.StartsWith(package, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>Liest den Paketbestand sofort neu. Get-AppxPackage braucht bis zu 60 s:
+    /// nur im Hintergrund aufrufen (Prüfen, Entfernen/Wiederherstellen).</summary>
     public static void Invalidate()
     {
-        lock (Gate) _names = null;
+        var set = Query();
+        lock (Gate) _names = set;
     }
 }

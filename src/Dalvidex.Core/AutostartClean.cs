@@ -81,21 +81,25 @@ public static class AutostartClean
     {
         lock (Gate)
         {
-            if (on)
+            // Auch wenn ein Eintrag nicht entfernbar ist: die schon entfernten bleiben gespeichert.
+            try
             {
-                foreach (var e in Current().ToList())
+                if (on)
                 {
-                    if (!Reg.DeleteValue(e.Key, e.Name)) throw new InvalidOperationException("Autostart: " + e.Name);
-                    Tracked.Add(e);
-                    Log.Write("Autostart entfernt: " + e.Name);
+                    foreach (var e in Current().ToList())
+                    {
+                        if (!Reg.DeleteValue(e.Key, e.Name)) throw new InvalidOperationException("Autostart: " + e.Name);
+                        Tracked.Add(e);
+                        Log.Write("Autostart entfernt: " + e.Name);
+                    }
+                }
+                else
+                {
+                    foreach (var e in Tracked.ToList())
+                        if (Reg.WriteString(e.Key, e.Name, e.Command)) Tracked.Remove(e);
                 }
             }
-            else
-            {
-                foreach (var e in Tracked.ToList())
-                    if (Reg.WriteString(e.Key, e.Name, e.Command)) Tracked.Remove(e);
-            }
-            SaveTracked();
+            finally { SaveTracked(); }
         }
     }
 }

@@ -12,9 +12,10 @@ public static class ConsoleRun
     /// <summary>
     /// Wartet höchstens <paramref name="timeoutMs"/> und beendet den Prozess danach.
     /// Code -1: nicht startbar oder abgebrochen. chkdsk und sfc schreiben unter
-    /// Windows UTF-16.
+    /// Windows UTF-16. Ohne <paramref name="withErrors"/> wird die Fehlerausgabe
+    /// gelesen, aber verworfen.
     /// </summary>
-    public static ConsoleResult Run(string exe, string args, int timeoutMs)
+    public static ConsoleResult Run(string exe, string args, int timeoutMs, bool withErrors = true)
     {
         var lines = new List<string>();
         var name = Path.GetFileNameWithoutExtension(exe).ToLowerInvariant();
@@ -39,7 +40,7 @@ public static class ConsoleRun
                 if (l.Length > 0) lock (lines) lines.Add(l);
             };
             p.OutputDataReceived += add;
-            p.ErrorDataReceived += add;
+            if (withErrors) p.ErrorDataReceived += add;
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

@@ -7,10 +7,11 @@ namespace Dalvidex.Core;
 public static class Shell
 {
     /// <summary>Programm starten, höchstens <paramref name="timeoutMs"/> warten; liefert
-    /// Rückgabecode und Ausgabe. Nicht startbar oder abgebrochen: Code -1.</summary>
+    /// Rückgabecode und Standardausgabe (ohne Fehlerausgabe, etwa die CLIXML-Fortschrittsmeldungen
+    /// von PowerShell). Nicht startbar oder abgebrochen: Code -1.</summary>
     public static (int, string) Run(string exe, string args, int timeoutMs = 30000)
     {
-        var r = ConsoleRun.Run(exe, args, timeoutMs);
+        var r = ConsoleRun.Run(exe, args, timeoutMs, withErrors: false);
         return (r.TimedOut ? -1 : r.Code, string.Join(Environment.NewLine, r.Lines));
     }
 

@@ -90,7 +90,7 @@ public static partial class TweakCatalog
         Multi("gen.taskbar", "Taskleisten-Extras aus", "Widgets, Chat-Symbol und Websuche-Vorschläge aus, damit der Explorer schneller lädt.", A, "System", "settings", new[]
             {
                 (@"HKLM\SOFTWARE\Policies\Microsoft\Dsh", "AllowNewsAndInterests", 0, 1),
-                (Adv, "TaskbarMn", 0, 1), (Adv, "TaskbarDa", 0, 1),
+                (Adv, "TaskbarMn", 0, 1),
             }),
         Multi("gen.suggestions", "Werbung und App-Vorschläge aus", "Keine vorgeschlagenen Apps, Tipps oder Sperrbildschirm-Werbung.", A, "Datenschutz", "eye", new[]
             {
@@ -314,7 +314,7 @@ public static partial class TweakCatalog
             () =>
             {
                 var (code, output) = Shell.PowerShell(
-                    "@(Get-NetAdapterBinding -ComponentID ms_pacer -ErrorAction SilentlyContinue | Where-Object Enabled).Count", 20000);
+                    "@(Get-NetAdapter -Physical | ForEach-Object { Get-NetAdapterBinding -Name $_.Name -ComponentID ms_pacer -ErrorAction SilentlyContinue } | Where-Object Enabled).Count", 20000);
                 return code == 0 && int.TryParse(output.Trim(), out var n) ? n == 0 : null;
             },
             on => Ps(on

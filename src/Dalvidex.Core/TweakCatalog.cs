@@ -136,7 +136,8 @@ public static partial class TweakCatalog
             {
                 var (code, output) = Shell.Run("powercfg.exe", $"/query SCHEME_CURRENT {sub} {setting}", 15000);
                 var values = Regex.Matches(output, @":\s*0x([0-9a-fA-F]+)").Select(m => Convert.ToInt32(m.Groups[1].Value, 16)).ToList();
-                return code != 0 || values.Count == 0 ? null : values.All(v => v == on);
+                // Nur der aktuelle Netz- und Akkuwert (die letzten beiden); davor stehen Minimum, Maximum und Schrittweite.
+                return code != 0 || values.Count < 2 ? null : values.TakeLast(2).All(v => v == on);
             },
             v =>
             {

@@ -241,6 +241,7 @@ public sealed class AppViewModel : ObservableObject
         Raise(nameof(RamText)); Raise(nameof(FortnitePathText));
 
         ApplyBios(_bios);
+        SyncTier();
         RefreshStats();
         RefreshBackups();
         if (SelectedNav != null) NavigationRequested?.Invoke(SelectedNav);
@@ -1378,6 +1379,7 @@ public sealed class AppViewModel : ObservableObject
 
                 if (Platform.Win)
                 {
+                    AppxScanner.Invalidate();
                     var set = AppxScanner.InstalledPackageNames();
                     foreach (var vm in apps)
                     {

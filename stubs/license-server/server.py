@@ -9,7 +9,7 @@ Settings (settings.json beside this file, read on every request):
   version     the version the check reports (default: the program's own, 1.3.3)
   minVersion  the minimum version (default: none)
   download    a file beside this script to offer as the new version; its size and
-              SHA-256 are computed from the file and it is served under /download/
+              SHA-256 are computed from the file and only it is served under /download/
 """
 import hashlib
 import json
@@ -54,13 +54,12 @@ class Handler(BaseHTTPRequestHandler):
                 with open(os.path.join(HERE, name), "rb") as f:
                     data = f.read()
                 notice.update(downloadUrl=f"https://{HOST}/download/{name}",
-                              sha256=s.get("sha256", hashlib.sha256(data).hexdigest()),
-                              size=s.get("size", len(data)))
+                              sha256=hashlib.sha256(data).hexdigest(), size=len(data))
             return self.send_json(200, notice)
         if path.startswith("/download/"):
-            name = os.path.basename(path)
-            file = os.path.join(HERE, name)
-            if name and os.path.isfile(file):
+            name = settings().get("download")
+            file = os.path.join(HERE, name or "")
+            if name and path == "/download/" + name and os.path.isfile(file):
                 with open(file, "rb") as f:
                     data = f.read()
                 self.send_response(200)

@@ -100,6 +100,7 @@ public class AppViewModelTests
             Assert.Contains(nameof(TweakViewModel.Title), seen);
             Assert.Equal(LocCatalog.En["s.diagtrack.t"], service.Name);
             Assert.Equal(LocUi.En["intSfc"], vm.IntegritySteps.Single(s => s.Id == "sfc").Label);
+            Assert.Equal(LocUi.En["tierFreeHint"], vm.TierHint);
             Assert.Equal("en", File.ReadAllText(Path.Combine(Paths.DataDir, "lang.txt")));
         }
         finally { vm.ChangeLanguage("de"); }

@@ -6,12 +6,11 @@ namespace TweakCore.Tests;
 public class ShellTests
 {
     [Fact]
-    public void Run_returns_exit_code_and_output()
+    public void Run_returns_exit_code_and_standard_output_only()
     {
         var (code, output) = Shell.Run("sh", "-c \"echo hallo; echo fehler >&2; exit 3\"", 10000);
         Assert.Equal(3, code);
-        Assert.Contains("hallo", output);
-        Assert.Contains("fehler", output);
+        Assert.Equal("hallo", output);
     }
 
     [Fact]

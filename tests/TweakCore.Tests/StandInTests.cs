@@ -45,6 +45,7 @@ public class StandInTests
     {
         var exe = new byte[600_000];
         exe[0] = (byte)'M'; exe[1] = (byte)'Z';
+        using var served = TestSetup.StandInSettings("{ \"download\": \"test-update.exe\" }");
         try
         {
             Assert.Equal(Loc.F("updRejected", Loc.T("updHash")), (await Install(exe, sha: new string('0', 64))).Message);

@@ -86,7 +86,7 @@ public partial class ServicesView : UserControl
         }
         if (!groups.Any())
         {
-            var empty = new TextBlock { Text = Loc.T("") };
+            var empty = new TextBlock { Text = Loc.T("noSvc") };
             empty.Classes.Add("meta");
             _host.Children.Add(empty);
         }

@@ -125,6 +125,23 @@ public class AppViewModelTests
     }
 
     [AvaloniaFact]
+    public void Backup_list_shows_the_backups_of_the_old_profile_folder()
+    {
+        var vm = new AppViewModel();
+        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var fresh = Path.Combine(Path.GetTempPath(), "galtetro-legacy-" + Guid.NewGuid());
+        Directory.CreateDirectory(Path.Combine(fresh, "TweakCore", "backups"));
+        File.WriteAllText(Path.Combine(fresh, "TweakCore", "backups", "registry-20250101-120000.reg"), "Windows Registry Editor Version 5.00");
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", fresh);
+            vm.RefreshBackups();
+            Assert.Equal("registry-20250101-120000.reg", Assert.Single(vm.Backups).Name);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
+    }
+
+    [AvaloniaFact]
     public async Task Rescan_reads_every_row_and_reports_it()
     {
         var vm = new AppViewModel();

@@ -96,6 +96,16 @@ public class CatalogTests
         File.Delete(FortniteGus.SelectionFile);
     }
 
+    [Fact]
+    public void Task_flag_reads_back_the_state_it_writes()
+    {
+        foreach (var state in new[] { 0x0, 0x1, 0x3, 0x7 })
+        {
+            Assert.True(TaskFlag.DisabledFrom(TaskFlag.NextState(state, true)));
+            Assert.False(TaskFlag.DisabledFrom(TaskFlag.NextState(state, false)));
+        }
+    }
+
     [Theory]
     [InlineData("MicrosoftEdgeAutoLaunch_1234", "\"C:\\Program Files\\msedge.exe\" --no-startup-window", true)]
     [InlineData("com.squirrel.Teams.Teams", "Update.exe --processStart Teams.exe", true)]

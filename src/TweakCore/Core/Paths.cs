@@ -50,7 +50,11 @@ namespace Dalvidex.Core
                 }
                 string oldBackups = Path.Combine(alt, "backups"), newBackups = Path.Combine(neu, "backups");
                 if (Directory.Exists(oldBackups) && !Directory.Exists(newBackups))
+                {
                     Directory.CreateDirectory(newBackups);
+                    foreach (string f in Directory.GetFiles(oldBackups))
+                        File.Copy(f, Path.Combine(newBackups, Path.GetFileName(f)));
+                }
             }
             catch { }
         }

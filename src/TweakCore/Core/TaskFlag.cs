@@ -84,7 +84,7 @@ namespace Dalvidex.Core
 
         internal static bool DisabledFrom(int state)
         {
-            return (state & 1) == 0;
+            return (state & DisabledBit) != 0;
         }
 
         internal static int NextState(int state, bool disable)

@@ -28,7 +28,7 @@ public partial class DashboardView : UserControl
 
         var bar = new ProgressBar { Height = 5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
         Grid.SetColumn(bar, 2);
-        bar.Classes.Add("kx");
+        bar.Classes.Add("compact");
         bar.Bind(ProgressBar.ValueProperty, new Binding("Percent"));
         bar.Bind(Visual.IsVisibleProperty, new Binding("ShowCount"));
         grid.Children.Add(bar);

@@ -50,7 +50,7 @@ public partial class DashboardView : UserControl
     private void OpenFortnite_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (DataContext is AppViewModel app &&
-            app.Nav.FirstOrDefault(n => n.Arg == "Fortnite") is { } item)
+            app.Nav.FirstOrDefault(n => n.Arg == Dalvidex.Core.TweakGroups.Fortnite) is { } item)
             app.SelectNav(item);
     }
 }

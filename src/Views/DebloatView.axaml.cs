@@ -68,10 +68,9 @@ public partial class DebloatView : UserControl
             var b = new Button { Content = label, Padding = new(10, 0) };
             b.Classes.Add("tab");
             if (lvl == _level) b.Classes.Add("active");
-            int l = lvl;
             b.Click += (_, _) =>
             {
-                _level = l;
+                _level = lvl;
                 foreach (var tb in _tabButtons) tb.Classes.Remove("active");
                 b.Classes.Add("active");
                 Render();

@@ -14,7 +14,7 @@ public partial class ServicesView : UserControl
     private StackPanel? _tabs;
     private readonly List<Button> _tabButtons = [];
     private const string AllCat = "Alle";
-    private string _category = "Alle";
+    private string _category = AllCat;
     private string _query = "";
 
     public ServicesView()

@@ -19,7 +19,7 @@ namespace Dalvidex.Views {
         private StackPanel? _tabHost;
         private TextBox? _searchBox;
 
-        public TweakGroupView() : this(null, "Allgemein") { }
+        public TweakGroupView() : this(null, Dalvidex.Core.TweakGroups.Allgemein) { }
 
         public TweakGroupView(AppViewModel vm, string group) {
             _vm = vm;
@@ -70,17 +70,16 @@ namespace Dalvidex.Views {
             foreach (var tag in tags) {
                 var btn = new Button { Content = tag == AllTag ? Dalvidex.Core.Loc.T("all") : Dalvidex.Core.Loc.Tag(tag) };
                 btn.Tag = tag; // den ROHEN Tag merken - gefiltert wird nach diesem, nicht nach dem (evtl. total anderen) Anzeigetext
-                var b = btn;
-                b.Classes.Add("tab");
-                if (tag == _tag) b.Classes.Add("active");
-                b.Click += (_, _) => {
+                btn.Classes.Add("tab");
+                if (tag == _tag) btn.Classes.Add("active");
+                btn.Click += (_, _) => {
                     _tag = tag;
                     foreach (var other in _tabs) other.Classes.Remove("active");
-                    b.Classes.Add("active");
+                    btn.Classes.Add("active");
                     ApplyFilter();
                 };
-                _tabs.Add(b);
-                _tabHost.Children.Add(b);
+                _tabs.Add(btn);
+                _tabHost.Children.Add(btn);
             }
             UpdateTabCounts();
         }

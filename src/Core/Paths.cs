@@ -9,7 +9,7 @@ namespace Dalvidex.Core
     public static class Paths
     {
         /// <summary>
-        /// Datenordner im benutzerspezifischen „Roaming“-Profil: „%APPDATA%\TwzeTweaks“.
+        /// Datenordner im benutzerspezifischen „Roaming“-Profil: „%APPDATA%\GaltetroTweaks“.
         /// </summary>
         public static string DataDir
         {
@@ -71,9 +71,6 @@ namespace Dalvidex.Core
         /// Dienstdatei.
         /// </summary>
         public static string ServiceFile => Path.Combine(DataDir, "services.json");
-        /// <summary>
-        /// Backups.
-        /// </summary>
         public static string BackupDir
         {
             get { string d = Path.Combine(DataDir, "backups"); Directory.CreateDirectory(d); return d; }

@@ -8,14 +8,8 @@ namespace Dalvidex.Core
     /// </summary>
     public static class Platform
     {
-        /// <summary>
-        /// Win.
-        /// </summary>
         public static bool Win => OperatingSystem.IsWindows();
 
-        /// <summary>
-        /// IsElevated.
-        /// </summary>
         public static bool IsElevated
         {
             get
@@ -30,17 +24,11 @@ namespace Dalvidex.Core
             }
         }
 
-        /// <summary>
-        /// MachineName.
-        /// </summary>
         public static string MachineName
         {
             get { try { return Environment.MachineName; } catch { return "PC"; } }
         }
 
-        /// <summary>
-        /// UserName.
-        /// </summary>
         public static string UserName
         {
             get { try { return Environment.UserName; } catch { return "User"; } }

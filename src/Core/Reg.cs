@@ -64,9 +64,6 @@ namespace Dalvidex.Core
             catch { return null; }
         }
 
-        /// <summary>
-        /// ReadString.
-        /// </summary>
         public static string? ReadString(string path, string name)
         {
             if (!Platform.Win) return null;
@@ -80,9 +77,6 @@ namespace Dalvidex.Core
             catch { return null; }
         }
 
-        /// <summary>
-        /// Key exists.
-        /// </summary>
         public static bool KeyExists(string path)
         {
             if (!Platform.Win) return false;
@@ -95,9 +89,6 @@ namespace Dalvidex.Core
             catch { return false; }
         }
 
-        /// <summary>
-        /// SubKeys.
-        /// </summary>
         public static List<string> SubKeys(string path)
         {
             var list = new List<string>();
@@ -116,9 +107,6 @@ namespace Dalvidex.Core
             return list;
         }
 
-        /// <summary>
-        /// ValueNames.
-        /// </summary>
         public static List<string> ValueNames(string path)
         {
             var list = new List<string>();
@@ -137,9 +125,6 @@ namespace Dalvidex.Core
             return list;
         }
 
-        /// <summary>
-        /// WriteInt.
-        /// </summary>
         public static bool WriteInt(string path, string name, int value)
         {
             if (!License.RequireActivated()) return false;
@@ -162,9 +147,6 @@ namespace Dalvidex.Core
             }
         }
 
-        /// <summary>
-        /// WriteIntOwned.
-        /// </summary>
         public static bool WriteIntOwned(string path, string name, int value)
         {
             if (!License.RequireActivated()) return false;
@@ -189,9 +171,6 @@ namespace Dalvidex.Core
             }
         }
 
-        /// <summary>
-        /// WriteString.
-        /// </summary>
         public static bool WriteString(string path, string name, string value)
         {
             if (!License.RequireActivated()) return false;
@@ -214,9 +193,6 @@ namespace Dalvidex.Core
             }
         }
 
-        /// <summary>
-        /// ReadBinary.
-        /// </summary>
         public static byte[]? ReadBinary(string path, string name)
         {
             if (!Platform.Win) return null;
@@ -230,9 +206,6 @@ namespace Dalvidex.Core
             catch { return null; }
         }
 
-        /// <summary>
-        /// WriteBinary.
-        /// </summary>
         public static bool WriteBinary(string path, string name, byte[] value)
         {
             if (!License.RequireActivated()) return false;
@@ -256,9 +229,6 @@ namespace Dalvidex.Core
             }
         }
 
-        /// <summary>
-        /// DeleteValue.
-        /// </summary>
         public static bool DeleteValue(string path, string name)
         {
             if (!License.RequireActivated()) return false;
@@ -277,9 +247,6 @@ namespace Dalvidex.Core
             catch { return false; }
         }
 
-        /// <summary>
-        /// DeleteKey.
-        /// </summary>
         public static bool DeleteKey(string path)
         {
             if (!License.RequireActivated()) return false;

@@ -53,17 +53,17 @@ public static class DiskCleanup
         if (!License.RequireActivated()) return default;     // cleanup = Pro
         if (!Platform.Win) { Log.Write("DiskCleanup: nicht Windows – übersprungen"); return default; }
 
-        int f = 0, skipped = 0; long bytes = 0;
+        int files = 0, skipped = 0; long bytes = 0;
 
         foreach (var root in Roots())
-            Walk(root, 0, ref f, ref bytes, ref skipped);
+            Walk(root, 0, ref files, ref bytes, ref skipped);
 
         // Papierkorb
         try { Shell.PowerShell("Clear-RecycleBin -Force -ErrorAction SilentlyContinue", 60000); }
         catch (Exception ex) { Log.Write("DiskCleanup Papierkorb: " + ex.Message); }
 
-        Log.Write($"DiskCleanup: {f} Dateien, {bytes} Byte, Shader übersprungen: {skipped}");
-        return new Report(f, bytes, skipped);
+        Log.Write($"DiskCleanup: {files} Dateien, {bytes} Byte, Shader übersprungen: {skipped}");
+        return new Report(files, bytes, skipped);
     }
 
     // ---------- destructive sweep inside a dedicated test folder ------------
@@ -114,7 +114,7 @@ public static class DiskCleanup
             var memDump = Path.Combine(win, "MEMORY.DMP");
             if (File.Exists(memDump) && !IsProtected(memDump))
             {
-                try { _ = new FileInfo(memDump).Length; File.Delete(memDump); } catch { }
+                try { File.Delete(memDump); } catch { }
             }
         }
 

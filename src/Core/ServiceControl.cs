@@ -61,7 +61,7 @@ public static class ServiceControl
 
     private static bool IsStopped(string name)
     {
-        string q = Shell.Sc($"query \"{name}\"").Item2;
+        string q = Shell.Sc($"query \"{name}\"").Output;
         if (string.IsNullOrEmpty(q)) return false;
         return q.IndexOf("STOPPED", StringComparison.OrdinalIgnoreCase) >= 0 ||
                // Fehlercode 1060 = Dienst nicht installiert.

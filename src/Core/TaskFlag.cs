@@ -17,7 +17,6 @@ namespace Dalvidex.Core
         private const int DisabledBit = 0x2;
         private const int StateOffset = 0x8;
         private static readonly char[] Forbidden = new[] { '"', '&', '|', '>', '<', ';', '*' };
-        internal static readonly char[] NameForbidden = new[] { '"', '&', '|', '>', '<', ';', '*' };
         /// <summary>
         /// Aufgelöster Aufgabenpfad.
         /// </summary>
@@ -133,10 +132,10 @@ namespace Dalvidex.Core
         internal static bool Schtasks(string name, bool disable)
         {
             if (!Platform.Win) return false;
-            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(NameForbidden) >= 0)
+            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Forbidden) >= 0)
                 return false;
             return Shell.Run("schtasks.exe",
-                "/Change /TN \"" + name + "\" " + (disable ? "/Disable" : "/Enable"), 8000).Item1 == 0;
+                "/Change /TN \"" + name + "\" " + (disable ? "/Disable" : "/Enable"), 8000).Code == 0;
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ public static partial class TweakCatalog
             {
                 int value = v ? on : off;
                 foreach (var mode in new[] { "/setacvalueindex", "/setdcvalueindex" })
-                    if (Shell.Run("powercfg.exe", $"{mode} SCHEME_CURRENT {sub} {setting} {value}", 15000).Item1 != 0)
+                    if (Shell.Run("powercfg.exe", $"{mode} SCHEME_CURRENT {sub} {setting} {value}", 15000).Code != 0)
                         throw new InvalidOperationException("powercfg " + mode);
                 Shell.Run("powercfg.exe", "/setactive SCHEME_CURRENT", 15000);
             }, w);
@@ -156,7 +156,7 @@ public static partial class TweakCatalog
 
     private static void SetScheme(string guid)
     {
-        if (Shell.Run("powercfg.exe", "/setactive " + guid, 15000).Item1 != 0)
+        if (Shell.Run("powercfg.exe", "/setactive " + guid, 15000).Code != 0)
             throw new InvalidOperationException("powercfg /setactive " + guid);
     }
 
@@ -228,7 +228,7 @@ public static partial class TweakCatalog
             },
             on =>
             {
-                if (Shell.PowerShell((on ? "Disable-MMAgent -" : "Enable-MMAgent -") + feature, 30000).Item1 != 0)
+                if (Shell.PowerShell((on ? "Disable-MMAgent -" : "Enable-MMAgent -") + feature, 30000).Code != 0)
                     throw new InvalidOperationException("MMAgent " + feature);
             }, w, restart);
 

@@ -7,7 +7,7 @@ public sealed class Tweak
     public required string Title       { get; init; }
     public required string Description { get; init; }
 
-    public string Group { get; set; } = "Allgemein";
+    public string Group { get; set; } = TweakGroups.Allgemein;
 
     /// <summary>Quell- und Prüfkenngruppe.</summary>
     public string Tag       { get; init; } = "System";

@@ -26,7 +26,7 @@ public static partial class TweakCatalog
     private const string Tcpip = @"HKLM\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
     private const string Consent = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\";
     private const string Toasts = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\";
-    private const string Tasks_ = @"\Microsoft\Windows\";
+    private const string TaskRoot = @"\Microsoft\Windows\";
     private const string OneDriveClsid = @"HKCU\Software\Classes\CLSID\{018D5C66-4533-4307-9B53-224DE2ED1FE6}";
     private const string DxGlobal = @"HKCU\Software\Microsoft\DirectX\UserGpuPreferences";
     private const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";

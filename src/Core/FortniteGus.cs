@@ -270,9 +270,9 @@ public static class FortniteGus
 
         if (File.Exists(path))
         {
-            var bakDir = Path.Combine(Paths.BackupDir,
+            var backupCopy = Path.Combine(Paths.BackupDir,
                 $"GameUserSettings.{DateTime.Now:yyyyMMdd-HHmmss}.ini");
-            File.Copy(path, bakDir, overwrite: true);
+            File.Copy(path, backupCopy, overwrite: true);
         }
 
         var lines = new List<string>(current.Replace("\r\n", "\n").Split('\n'));
@@ -282,7 +282,7 @@ public static class FortniteGus
         foreach (var s in writeList)
             lines = FortniteConfig.SetSection(lines, s.Section, s.Key, s.Value);
 
-        lines.Insert(0, "; TweakCore Grafik/Gameplay");
+        lines.Insert(0, Marker + " Grafik/Gameplay");
 
         var text = string.Join("\r\n", lines);
 

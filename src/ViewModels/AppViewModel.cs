@@ -862,13 +862,13 @@ public sealed class AppViewModel : ObservableObject
     {
         PushPoint(CpuSeries, Math.Clamp(cpu, 0, 100));
         if (CpuSeries.Count >= 2) HasUsageHistory = true;
-        CpuSeriesAddRam(Math.Clamp(ram, 0, 100));
+        PushRamUsage(Math.Clamp(ram, 0, 100));
         _cpuPeak = CpuSeries.Count == 0 ? 0 : (int)Math.Round(CpuSeries.Max(v => v.Value));
         _ramPeak = Math.Max(_ramPeak, Math.Clamp(ram, 0, 100));
         if (_ramPeakHistory.Count > 0) _ramPeak = (int)Math.Round(_ramPeakHistory.Max());
         Raise(nameof(CpuPeakText)); Raise(nameof(RamPeakText));
     }
-    private void CpuSeriesAddRam(double ram)
+    private void PushRamUsage(double ram)
     {
         _ramPeakHistory.Add(ram);
         while (_ramPeakHistory.Count > UsageHistorySlots) _ramPeakHistory.RemoveAt(0);
@@ -1748,7 +1748,7 @@ public sealed class AppViewModel : ObservableObject
         {
             var ok = await Task.Run(() =>
                 disable ? ServiceControl.Disable(vm.ServiceName)
-                        : ServiceControl.Restore(vm.ServiceName, 2, true));
+                        : ServiceControl.Restore(vm.ServiceName, ServiceControl.StartAutomatic, true));
 
             vm.SetFromScan(vm.Entry.IsDisabled);
             SyncBundles();
@@ -1849,7 +1849,7 @@ public sealed class AppViewModel : ObservableObject
     {
         if (!CatalogUnlock.Allows(s.Entry.Id)) return;
         if (disable) ServiceControl.Disable(s.ServiceName);
-        else ServiceControl.Restore(s.ServiceName, 2, true);
+        else ServiceControl.Restore(s.ServiceName, ServiceControl.StartAutomatic, true);
     }
 
     // ---------------------------------------------------------------- Integrität & Aufräumen
@@ -2292,7 +2292,7 @@ public sealed class AppViewModel : ObservableObject
                 var r = new List<(ServiceViewModel s, bool disabled)>(targets.Count);
                 foreach (var s in targets)
                 {
-                    ServiceControl.Restore(s.ServiceName, 2, true);
+                    ServiceControl.Restore(s.ServiceName, ServiceControl.StartAutomatic, true);
                     r.Add((s, s.Entry.IsDisabled));
                 }
                 return r;

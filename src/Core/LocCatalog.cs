@@ -1,6 +1,6 @@
 namespace Dalvidex.Core;
 
-// English UI strings.
+// Englische Katalogtexte (Titel .t, Beschreibung .d, Hinweis .w); die UI-Texte stehen in LocUi.
 internal static class LocCatalog
 {
     public static readonly Dictionary<string, string> En = new()

@@ -48,7 +48,12 @@ public static class FortniteConfig
 {
     public static bool GameIsRunning()
     {
-        try { return Process.GetProcessesByName("FortniteClient-Win64-Shipping").Length > 0; }
+        try
+        {
+            var running = Process.GetProcessesByName("FortniteClient-Win64-Shipping");
+            foreach (var p in running) p.Dispose();
+            return running.Length > 0;
+        }
         catch { return false; }
     }
 

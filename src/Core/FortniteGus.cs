@@ -96,12 +96,14 @@ public static class FortniteGus
                 try { p.Kill(entireProcessTree: true); }
                 catch (Exception ex) { Log.Write("Fortnite stop: " + ex.Message); }
                 try { p.WaitForExit(8000); } catch { }
+                p.Dispose();
             }
             foreach (var p in Process.GetProcessesByName("FortniteLauncher"))
             {
                 try { p.Kill(entireProcessTree: true); }
                 catch (Exception ex) { Log.Write("Fortnite stop: " + ex.Message); }
                 try { p.WaitForExit(8000); } catch { }
+                p.Dispose();
             }
         }
         catch (Exception ex) { Log.Write("Fortnite stop: " + ex.Message); }
@@ -174,14 +176,14 @@ public static class FortniteGus
         if (path is null || !File.Exists(path)) return false;
         try
         {
-            var txt = FortniteConfig.ReadIni(path).Text;
+            var lines = FortniteConfig.ReadIni(path).Text.Replace("\r\n", "\n").Split('\n')
+                .Select(l => l.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var sel = LoadSelection();
             if (sel.Count == 0) return false;
             foreach (var s in Catalog())
             {
                 if (!sel.Contains(s.Key)) continue;
-                if (txt.IndexOf(s.Key + "=" + s.Value,
-                        StringComparison.OrdinalIgnoreCase) < 0) return false;
+                if (!lines.Contains(s.Key + "=" + s.Value)) return false;
             }
             return true;
         }

@@ -60,6 +60,8 @@ public partial class GusPickerWindow : Window
         catch (Exception ex)
         {
             Log.Write("GUS picker save: " + ex.Message);
+            if (Owner?.DataContext is AppViewModel vm)
+                vm.ShowToast(Loc.T("actionFail"), "error");
         }
     }
 }

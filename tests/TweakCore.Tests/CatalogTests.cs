@@ -93,7 +93,28 @@ public class CatalogTests
         Assert.Equal(new[] { "bUseVSync", "sg.ShadowQuality" }, FortniteGus.LoadSelection().OrderBy(k => k));
         FortniteGus.SaveSelection(new[] { "NotAKey", "FrameRateLimit" });
         Assert.Equal(new[] { "FrameRateLimit" }, File.ReadAllLines(FortniteGus.SelectionFile));
+
+        // Erkennung: nur die genaue Zeile zählt, nicht FrontendFrameRateLimit=0.000000.
+        var ini = FortniteLocation.ConfigFile()!;
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllText(ini, "[/Script/FortniteGame.FortGameUserSettings]\r\nFrameRateLimit=144.000000\r\nFrontendFrameRateLimit=0.000000\r\n");
+        Assert.False(FortniteGus.LooksSelectedApplied());
+        File.WriteAllText(ini, "[/Script/FortniteGame.FortGameUserSettings]\r\nFrameRateLimit=0.000000\r\n");
+        Assert.True(FortniteGus.LooksSelectedApplied());
+        File.Delete(ini);
         File.Delete(FortniteGus.SelectionFile);
+
+        // Speichern scheitert (Auswahldatei nicht schreibbar): Meldung, das Fenster bleibt offen.
+        var vm = new AppViewModel();
+        var owner = new Window { DataContext = vm };
+        owner.Show();
+        var picker = new GusPickerWindow();
+        _ = picker.ShowDialog(owner);
+        Directory.CreateDirectory(FortniteGus.SelectionFile);
+        picker.FindControl<Button>("SaveBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Directory.Delete(FortniteGus.SelectionFile);
+        Assert.Equal((Loc.T("actionFail"), true), (vm.ToastText, picker.IsVisible));
+        owner.Close();
     }
 
     [Fact]

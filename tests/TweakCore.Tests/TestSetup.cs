@@ -19,9 +19,9 @@ public static class TestSetup
     internal static void Init()
     {
         var home = Path.Combine(Path.GetTempPath(), "galtetro-tests-" + Environment.ProcessId);
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        // GetFolderPath meldet die Ordner nur, wenn es sie gibt.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
     }
 
     public static AppBuilder BuildAvaloniaApp()

@@ -55,7 +55,13 @@ public static class ServiceState
                 }
             }
         }
-        catch (Exception ex) { Log.Write("ServiceState laden: " + ex.Message); }
+        catch (Exception ex)
+        {
+            // Ein Lesefehler ist keine leere Datei: nichts merken, der nächste Zugriff liest neu.
+            Log.Write("ServiceState laden: " + ex.Message);
+            _cache = null;
+            return new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        }
         return _cache;
     }
 
@@ -66,6 +72,7 @@ public static class ServiceState
         lock (Gate)
         {
             var d = _cache ?? LoadLocked();
+            if (_cache is null) return;   // Datei nicht lesbar: nicht mit nur diesem Eintrag überschreiben
             if (d.ContainsKey(name)) return;
             d[name] = start;
             Persist(d);
@@ -88,5 +95,5 @@ public static class ServiceState
         catch (Exception ex) { Log.Write("ServiceState speichern: " + ex.Message); }
     }
 
-    public static IEnumerable<string> Touched => Load().Keys.ToList();
+    public static IEnumerable<string> Touched { get { lock (Gate) return Load().Keys.ToList(); } }
 }

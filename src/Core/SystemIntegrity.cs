@@ -85,6 +85,7 @@ public static class SystemIntegrity
         var (state, detailKey) = run.Code switch
         {
             0 when failed => (StepState.Fail, "intDismError"),
+            0 when clean => (StepState.Ok, "intDismClean"),
             0 when repaired => (StepState.Note, "intDismRepaired"),
             0 => (StepState.Ok, "intDismClean"),
             3010 => (StepState.Note, "intDismRestart"),
@@ -136,7 +137,7 @@ public static class SystemIntegrity
         => new(id, StepState.Skip, Loc.T("intSkipped"), 0);
 
     private static StepResult Fail(string id, string detail, int code)
-        => Finish(id, StepState.Fail, detail, default);
+        => Finish(id, StepState.Fail, detail, default(ConsoleResult) with { Code = code });
 
     private static string StartFailed(ConsoleResult result)
         => Loc.F("intNoStart", string.IsNullOrEmpty(result.Text) ? "" : result.Text);

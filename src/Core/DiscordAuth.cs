@@ -406,6 +406,12 @@ public static class DiscordAuth
                 using var started = Process.Start(info);
                 if (started == null)
                 {
+                    // Über die Shell übernimmt ein laufender Browser die Anschrift: geöffnet, nur ohne neuen Prozess.
+                    if (info.UseShellExecute)
+                    {
+                        Log.Write($"DiscordAuth.Browser: über {name} angestoßen");
+                        return true;
+                    }
                     Log.Write($"DiscordAuth.Browser [{name}]: kein Prozess gestartet");
                     continue;
                 }

@@ -55,7 +55,8 @@ public static class DiskCleanup
 
         int files = 0, skipped = 0; long bytes = 0;
 
-        foreach (var root in Roots())
+        // Einzeldateien, die Roots() selbst löscht, zählen mit.
+        foreach (var root in Roots(size => { files++; bytes += size; }))
             Walk(root, 0, ref files, ref bytes, ref skipped);
 
         // Papierkorb
@@ -87,7 +88,7 @@ public static class DiskCleanup
 
     // ---------- locations ----------
 
-    private static IEnumerable<string> Roots()
+    private static IEnumerable<string> Roots(Action<long> deleted)
     {
         // per-user safe temp (KEEP folder itself)
         foreach (var r in IfExists(Try(() => Path.GetTempPath())))
@@ -114,7 +115,7 @@ public static class DiskCleanup
             var memDump = Path.Combine(win, "MEMORY.DMP");
             if (File.Exists(memDump) && !IsProtected(memDump))
             {
-                try { File.Delete(memDump); } catch { }
+                if (TryDeleteFile(memDump, out var size)) deleted(size);
             }
         }
 
@@ -135,9 +136,9 @@ public static class DiskCleanup
                 try
                 {
                     foreach (var f in Directory.GetFiles(exp, "thumbcache*.db"))
-                        TryDeleteFile(f);
+                        if (TryDeleteFile(f, out var size)) deleted(size);
                     foreach (var f in Directory.GetFiles(exp, "iconcache*.db"))
-                        TryDeleteFile(f);
+                        if (TryDeleteFile(f, out var size)) deleted(size);
                 }
                 catch { }
             }
@@ -181,7 +182,8 @@ public static class DiskCleanup
             // --- loose files inside this directory ---
             foreach (var f in Directory.GetFiles(full))
             {
-                if (IsShaderRelated(f) || IsProtected(f)) { skipped++; continue; }
+                if (IsShaderRelated(f)) { skipped++; continue; }
+                if (IsProtected(f)) continue;
                 if (TryDeleteFile(f, out var sz))
                 {
                     files++; bytes += sz;
@@ -206,8 +208,6 @@ public static class DiskCleanup
         }
         catch { }
     }
-
-    private static bool TryDeleteFile(string path) => TryDeleteFile(path, out _);
 
     private static bool TryDeleteFile(string path, out long size)
     {

@@ -96,9 +96,10 @@ public static class TweakFactory
             Detect = () => string.Equals(Reg.ReadString(path, name), onValue, StringComparison.OrdinalIgnoreCase),
             Apply = on =>
             {
-                if (on) Reg.WriteString(path, name, onValue);
-                else if (offValue != null) Reg.WriteString(path, name, offValue);
-                else Reg.DeleteValue(path, name);
+                bool ok = on ? Reg.WriteString(path, name, onValue)
+                             : (offValue != null ? Reg.WriteString(path, name, offValue)
+                                                 : Reg.DeleteValue(path, name));
+                if (!ok && Platform.Win) throw new InvalidOperationException("Registry-Schreibfehler: " + id);
             },
         };
     }

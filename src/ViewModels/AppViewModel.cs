@@ -237,7 +237,7 @@ public sealed class AppViewModel : ObservableObject
         Raise(nameof(ServerText)); Raise(nameof(MachineIdText));
         Raise(nameof(UpdateText));
 
-        Raise(nameof(ScoreLabel)); Raise(nameof(LastScanLabel));
+        Raise(nameof(ScoreLabel)); Raise(nameof(LastScanLabel)); Raise(nameof(ProgressText));
         Raise(nameof(RamText)); Raise(nameof(FortnitePathText));
 
         ApplyBios(_bios);
@@ -769,7 +769,7 @@ public sealed class AppViewModel : ObservableObject
     public int TotalCount { get => _total; set { if (Set(ref _total, value)) RaiseProgress(); } }
     private void RaiseProgress() { Raise(nameof(ProgressText)); Raise(nameof(HasProgress)); Raise(nameof(ProgressPercent)); Raise(nameof(ProgressRing)); Raise(nameof(ProgressArc)); }
 
-    public string ProgressText => $"{AppliedCount} / {TotalCount} Optimierungen aktiv";
+    public string ProgressText => Loc.F("progressActive", AppliedCount, TotalCount);
 
     /// <summary>Mindestens ein Schalter ist aktiv (nach dem letzten Prüflauf).</summary>
     public bool HasProgress => AppliedCount > 0;
@@ -1937,20 +1937,21 @@ public sealed class AppViewModel : ObservableObject
         AddActivity(Loc.T("clnStart"), "info");
 
         var report = default(DiskCleanup.Report);
+        var failed = false;
         await Task.Run(() =>
         {
             try { report = DiskCleanup.Run(); }
-            catch (Exception ex) { Log.Write("DiskCleanup: " + ex.Message); }
+            catch (Exception ex) { Log.Write("DiskCleanup: " + ex.Message); failed = true; }
         });
 
         foreach (var s in CleanupSteps)
-            if (s.Id != "clnShader") s.Status = "ok";
+            if (s.Id != "clnShader") s.Status = failed ? "fail" : "ok";
 
         var mb = report.Bytes / (1024.0 * 1024.0);
-        CleanupStatus = Loc.F("clnDone", report.Files, mb, report.ShaderSkipped);
+        CleanupStatus = failed ? Loc.T("actionFail") : Loc.F("clnDone", report.Files, mb, report.ShaderSkipped);
         CleanupBusy = false;
-        AddActivity(CleanupStatus, "ok");
-        ShowToast(CleanupStatus);
+        AddActivity(CleanupStatus, failed ? "error" : "ok");
+        ShowToast(CleanupStatus, failed ? "error" : "ok");
     }
 
     // ---------------------------------------------------------------- Debloaten
@@ -2110,8 +2111,8 @@ public sealed class AppViewModel : ObservableObject
                 s.SetFromScan(disabled);
             SyncBundles();
             var label = level switch { 1 => Loc.T("presetMin"), 2 => Loc.T("presetMid"), _ => Loc.T("presetMax") };
-            AddActivity(Loc.F("svcProfile", label, targets.Count), "warn");
-            ShowToast(Loc.F("nSvc", targets.Count), "warn");
+            AddActivity(Loc.F("svcProfile", label, results.Count), "warn");
+            ShowToast(Loc.F("nSvc", results.Count), "warn");
         }
         catch (Exception ex)
         {
@@ -2143,6 +2144,7 @@ public sealed class AppViewModel : ObservableObject
 
     private async Task RunRestorePointAsync()
     {
+        if (IsBusy) return;
         IsBusy = true;
         BusyText = Loc.T("rpBusy");
         var (code, output) = await Task.Run(() => Shell.PowerShell(

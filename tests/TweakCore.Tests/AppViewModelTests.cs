@@ -90,6 +90,7 @@ public class AppViewModelTests
         var service = vm.Services.First(s => s.Entry.Id == "s.diagtrack");
         var seen = new List<string?>();
         tweak.PropertyChanged += (_, e) => seen.Add(e.PropertyName);
+        vm.PropertyChanged += (_, e) => seen.Add(e.PropertyName);
         try
         {
             vm.ChangeLanguage("en");
@@ -101,6 +102,8 @@ public class AppViewModelTests
             Assert.Equal(LocCatalog.En["s.diagtrack.t"], service.Name);
             Assert.Equal(LocUi.En["intSfc"], vm.IntegritySteps.Single(s => s.Id == "sfc").Label);
             Assert.Equal(LocUi.En["tierFreeHint"], vm.TierHint);
+            Assert.Equal(string.Format(LocUi.En["progressActive"], vm.AppliedCount, vm.TotalCount), vm.ProgressText);
+            Assert.Contains(nameof(AppViewModel.ProgressText), seen);
             Assert.Equal("en", File.ReadAllText(Path.Combine(Paths.DataDir, "lang.txt")));
         }
         finally { vm.ChangeLanguage("de"); }

@@ -176,7 +176,7 @@ public static class FortniteGus
         if (path is null || !File.Exists(path)) return false;
         try
         {
-            var lines = FortniteConfig.ReadIni(path).Text.Replace("\r\n", "\n").Split('\n')
+            var lines = FortniteConfig.ReadIni(path).Text.Split('\n')
                 .Select(l => l.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var sel = LoadSelection();
             if (sel.Count == 0) return false;
